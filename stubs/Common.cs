@@ -29,7 +29,7 @@ public record AssetLocation(string Domain, string Path)
     public override string ToString() => Domain + ":" + Path;
 }
 
-public enum EnumItemRenderTarget { Gui, HandFp }
+public enum EnumItemRenderTarget { HandFp }
 
 public class CollectibleObject
 {
