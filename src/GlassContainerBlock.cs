@@ -272,7 +272,7 @@ public class GlassContainerBlock : BlockLiquidContainerTopOpened, IContainedMesh
                 {
                     for (int i = q; i < q + 4; i++) xyz[i * 3 + 1] = level;
                 }
-                else Collapse(xyz, q);
+                else if (y >= level - eps) Collapse(xyz, q);
             }
             else
             {
