@@ -78,9 +78,9 @@ public class GlassContainerBlock : BlockLiquidContainerTopOpened, IContainedMesh
         if (props == null) return null;
         // Opaque contents use contentShapeLoc and others use liquidContentShapeLoc; a null
         // location or a missing shape gives null.
-        AssetLocation bufLoc = props.IsOpaque ? contentShapeLoc : liquidContentShapeLoc;
-        if (bufLoc == null) return null;
-        Shape shape = Vintagestory.API.Common.Shape.TryGet(capi, bufLoc.WithPathAppendixOnce(".json").WithPathPrefixOnce("shapes/"));
+        AssetLocation shapeLoc = props.IsOpaque ? contentShapeLoc : liquidContentShapeLoc;
+        if (shapeLoc == null) return null;
+        Shape shape = Vintagestory.API.Common.Shape.TryGet(capi, shapeLoc.WithPathAppendixOnce(".json").WithPathPrefixOnce("shapes/"));
         if (shape == null) return null;
         capi.Tesselator.TesselateShape(GetType().Name, shape, out MeshData mesh, new ContainerTextureSource(capi, content, props.Texture),
             new Vec3f(base.Shape.rotateX, base.Shape.rotateY, base.Shape.rotateZ), props.GlowLevel);
@@ -218,8 +218,8 @@ public class GlassContainerBlock : BlockLiquidContainerTopOpened, IContainedMesh
                 if (faces[i] != null) faces[i].Texture = "label-" + name;
         }
 
-        capi.Tesselator.TesselateShape(this, shape, out MeshData labelMesh2);
-        mesh.AddMeshData(labelMesh2);
+        capi.Tesselator.TesselateShape(this, shape, out MeshData namedLabelMesh);
+        mesh.AddMeshData(namedLabelMesh);
     }
 
     // Free the cached held meshes.
