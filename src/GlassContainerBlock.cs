@@ -83,7 +83,7 @@ public class GlassContainerBlock : BlockLiquidContainerTopOpened, IContainedMesh
         Shape shape = Vintagestory.API.Common.Shape.TryGet(capi, shapeLoc.WithPathAppendixOnce(".json").WithPathPrefixOnce("shapes/"));
         if (shape == null) return null;
         capi.Tesselator.TesselateShape(GetType().Name, shape, out MeshData mesh, new ContainerTextureSource(capi, content, props.Texture),
-            new Vec3f(base.Shape.rotateX, base.Shape.rotateY, base.Shape.rotateZ), props.GlowLevel);
+            new Vec3f(Shape.rotateX, Shape.rotateY, Shape.rotateZ), props.GlowLevel);
         if (props.ClimateColorMap != null)
         {
             // Climate tint applied onto the vertex colours.
