@@ -22,7 +22,7 @@ public class GlassContainerBlock : BlockLiquidContainerTopOpened, IContainedMesh
     protected override float liquidMaxYTranslate => 0;
     protected override float liquidYTranslatePerLitre => 0;
 
-    #region Glass pilot geometry: squash the display liquid in place
+    #region Glass geometry: squash the display liquid in place
 
     // liquidFloor - inside floor the content is anchored to (model units).
     private float LiquidFloor => Attributes?["glassLiquidFloor"].AsFloat(0f) ?? 0f;
@@ -234,7 +234,7 @@ public class GlassContainerBlock : BlockLiquidContainerTopOpened, IContainedMesh
 
     #endregion
 
-    #region Glass pilot geometry: clip the display liquid to the inner bowl
+    #region Glass geometry: clip the display liquid to the inner bowl
     // Clip mode (opt-in, per block type) cuts the liquid at one plane,
     // liquidFloor + (glassLiquidTop - liquidFloor) * fill, instead of squashing it.
     private bool LiquidClip => Attributes?["glassLiquidClip"].AsBool(false) ?? false;
